@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.Json;
 using NAudio.Wave;
-using SIPSorceryMedia.Abstractions;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using System.Security.Cryptography;

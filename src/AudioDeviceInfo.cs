@@ -2,13 +2,9 @@ using System.Media;
 using System.Net.Sockets;
 using System.Windows;
 using NAudio.Wave;
-using SIPSorceryMedia.Abstractions;
-using SIPSorcery.Media;
-using SIPSorcery.Net;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using System.Security.Cryptography;
-using SIPSorcery.Sys;
 
 namespace Softphone
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using NAudio.Wave;
-using SIPSorceryMedia.Abstractions;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using System.Security.Cryptography;

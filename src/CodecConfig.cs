@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using NAudio.Wave;
-using SIPSorceryMedia.Abstractions;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using System.Security.Cryptography;

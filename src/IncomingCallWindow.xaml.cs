@@ -5,15 +5,6 @@ using System.Windows.Media.Animation;
 
 namespace Softphone
 {
-    public class IncomingCallInfo
-    {
-        public string CallerId { get; set; } = "";
-        public string DisplayName { get; set; } = "";
-        public string DisplayText => string.IsNullOrWhiteSpace(DisplayName)
-            ? CallerId
-            : $"{DisplayName} ({CallerId})";
-    }
-
     /// <summary>
     /// Ventana que aparece cuando hay una llamada entrante
     /// </summary>

@@ -1,0 +1,8 @@
+namespace Softphone
+{
+    public enum CallDirection
+    {
+        Inbound,
+        Outbound
+    }
+}
