@@ -509,7 +509,12 @@ namespace Softphone
 
             _sipManager.OnCallLog += (logMessage) =>
             {
-                Dispatcher.Invoke(() => AddLog(logMessage));
+                Dispatcher.Invoke(() =>
+                {
+                    // SipManager sends the outbound failure texts (486, 603, 404, 480) as log lines.
+                    _callHistoryTracker.HandleStatusMessage(logMessage);
+                    AddLog(logMessage);
+                });
             };
 
             _sipManager.OnIncomingCall += (callInfo) =>
