@@ -2084,7 +2084,7 @@ namespace Softphone
             {
                 await HandleRegisterResponse(response);
             }
-            else if (MatchesOutboundCallId(responseCallId) &&
+            else if (cSeqMethod == SIPMethodsEnum.INVITE && MatchesOutboundCallId(responseCallId) &&
                      (HasActiveOutboundCallSession || _isOutboundCallActive || IsTerminatedOutboundCall(responseCallId)))
             {
                 await HandleInviteResponse(response, remoteEndPoint);

@@ -59,15 +59,9 @@ namespace SIPSorcery.SIP
             return null;
         }
 
-        /// <summary>
-        /// Same field with its tag parameter left out, so From and To can keep the tag apart.
-        /// </summary>
-        internal SIPUserField WithoutTag()
-        {
-            var others = (Parameters ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries)
-                .Where(p => !p.Split('=', 2)[0].Trim().Equals("tag", StringComparison.OrdinalIgnoreCase));
-            return new SIPUserField(Name, URI, string.Join(";", others));
-        }
+        internal string? ParametersWithoutTag() => string.Join(";", (Parameters ?? string.Empty)
+            .Split(';', StringSplitOptions.RemoveEmptyEntries)
+            .Where(p => !p.Split('=', 2)[0].Trim().Equals("tag", StringComparison.OrdinalIgnoreCase)));
 
         internal string ToString(string? tag)
         {
@@ -94,64 +88,72 @@ namespace SIPSorcery.SIP
         public override string ToString() => ToString(null);
     }
 
-    public class SIPFromHeader
+    /// <summary>
+    /// From and To: a name-addr whose tag is kept apart from its other parameters.
+    /// </summary>
+    public abstract class SIPTaggedHeader
     {
         private readonly string? _parameters;
 
-        public string? FromName { get; set; }
-        public SIPURI FromURI { get; set; }
-        public string? FromTag { get; set; }
+        private protected string? Name { get; set; }
+        private protected SIPURI URI { get; set; }
+        private protected string? Tag { get; set; }
 
-        public SIPFromHeader(string? fromName, SIPURI fromURI, string? fromTag)
-            : this(new SIPUserField(fromName, fromURI, null), fromTag)
+        private protected SIPTaggedHeader(string? name, SIPURI uri, string? tag, string? parameters)
         {
+            Name = string.IsNullOrWhiteSpace(name) ? null : name;
+            URI = uri;
+            Tag = string.IsNullOrEmpty(tag) ? null : tag;
+            _parameters = parameters;
         }
 
-        private SIPFromHeader(SIPUserField field, string? tag)
-        {
-            _parameters = field.Parameters;
-            FromName = field.Name;
-            FromURI = field.URI;
-            FromTag = string.IsNullOrEmpty(tag) ? null : tag;
-        }
-
-        internal static SIPFromHeader Parse(string value)
+        private protected static T Parse<T>(string value, Func<string?, SIPURI, string?, string?, T> create)
         {
             var field = SIPUserField.Parse(value);
-            return new SIPFromHeader(field.WithoutTag(), field.GetParameter("tag"));
+            return create(field.Name, field.URI, field.GetParameter("tag"), field.ParametersWithoutTag());
         }
 
-        public override string ToString() => new SIPUserField(FromName, FromURI, _parameters).ToString(FromTag);
+        public override string ToString() => new SIPUserField(Name, URI, _parameters).ToString(Tag);
     }
 
-    public class SIPToHeader
+    public class SIPFromHeader : SIPTaggedHeader
     {
-        private readonly string? _parameters;
+        public SIPFromHeader(string? fromName, SIPURI fromURI, string? fromTag)
+            : base(fromName, fromURI, fromTag, null)
+        {
+        }
 
-        public string? ToName { get; set; }
-        public SIPURI ToURI { get; set; }
-        public string? ToTag { get; set; }
+        private SIPFromHeader(string? name, SIPURI uri, string? tag, string? parameters)
+            : base(name, uri, tag, parameters)
+        {
+        }
 
+        public string? FromName { get => Name; set => Name = value; }
+        public SIPURI FromURI { get => URI; set => URI = value; }
+        public string? FromTag { get => Tag; set => Tag = value; }
+
+        internal static SIPFromHeader Parse(string value) =>
+            Parse(value, (name, uri, tag, parameters) => new SIPFromHeader(name, uri, tag, parameters));
+    }
+
+    public class SIPToHeader : SIPTaggedHeader
+    {
         public SIPToHeader(string? toName, SIPURI toURI, string? toTag)
-            : this(new SIPUserField(toName, toURI, null), toTag)
+            : base(toName, toURI, toTag, null)
         {
         }
 
-        private SIPToHeader(SIPUserField field, string? tag)
+        private SIPToHeader(string? name, SIPURI uri, string? tag, string? parameters)
+            : base(name, uri, tag, parameters)
         {
-            _parameters = field.Parameters;
-            ToName = field.Name;
-            ToURI = field.URI;
-            ToTag = string.IsNullOrEmpty(tag) ? null : tag;
         }
 
-        internal static SIPToHeader Parse(string value)
-        {
-            var field = SIPUserField.Parse(value);
-            return new SIPToHeader(field.WithoutTag(), field.GetParameter("tag"));
-        }
+        public string? ToName { get => Name; set => Name = value; }
+        public SIPURI ToURI { get => URI; set => URI = value; }
+        public string? ToTag { get => Tag; set => Tag = value; }
 
-        public override string ToString() => new SIPUserField(ToName, ToURI, _parameters).ToString(ToTag);
+        internal static SIPToHeader Parse(string value) =>
+            Parse(value, (name, uri, tag, parameters) => new SIPToHeader(name, uri, tag, parameters));
     }
 
     public class SIPContactHeader

@@ -2,37 +2,34 @@
 
 namespace Softphone.Tests
 {
-    public class RegistrationTests
+    public class RegistrationTests : SipTestBase
     {
         [Fact]
-        public void Connect_answers_the_digest_challenge_and_registers()
+        public void Connect_answers_the_digest_challenge_and_Disconnect_unregisters()
         {
-            using var sipp = Sipp.Start("register");
-            using var sip = new SipManager("alice", "secret", "127.0.0.1", "127.0.0.1");
-            var events = new SipEvents(sip);
+            var sip = Register(out var events);
 
-            sip.Connect();
-
-            events.WaitFor("registered:True");
             Assert.True(sip.IsRegistered);
             Assert.True(events.Has("status:Registrado exitosamente"));
             Assert.True(events.Has("log:Registro SIP exitoso (Expires=120s)"));
+
+            using var sipp = Sipp.Start("unregister");
+            sip.Disconnect();
             sipp.AssertPassed();
+            Assert.False(sip.IsRegistered);
+            Assert.True(events.Has("registered:False"));
         }
 
         [Fact]
         public void Connect_with_a_wrong_password_ends_rejected()
         {
             using var sipp = Sipp.Start("register");
-            using var sip = new SipManager("alice", "wrong", "127.0.0.1", "127.0.0.1");
-            var events = new SipEvents(sip);
-
-            sip.Connect();
+            var sip = Connect(out var events, "wrong");
 
             events.WaitFor("registered:False");
+            sipp.AssertPassed();
             Assert.False(sip.IsRegistered);
             Assert.True(events.Has("status:Error: credenciales de registro rechazadas (403)"));
-            sipp.AssertPassed();
         }
     }
 }

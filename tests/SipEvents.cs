@@ -27,20 +27,25 @@ namespace Softphone.Tests
             }
         }
 
-        public bool Has(string e)
+        public bool Has(string e) => Count(e) > 0;
+
+        /// <summary>
+        /// Waits up to 10 s until the event has fired the given number of times.
+        /// </summary>
+        public void WaitFor(string e, int times = 1)
         {
+            SpinWait.SpinUntil(() => Count(e) >= times, TimeSpan.FromSeconds(10));
             lock (_events)
             {
-                return _events.Contains(e);
+                Assert.True(Count(e) >= times, $"No llegó '{e}' ({times}). Eventos: {string.Join(" | ", _events)}");
             }
         }
 
-        public void WaitFor(string e)
+        private int Count(string e)
         {
-            SpinWait.SpinUntil(() => Has(e), TimeSpan.FromSeconds(10));
             lock (_events)
             {
-                Assert.True(_events.Contains(e), $"No llegó '{e}'. Eventos: {string.Join(" | ", _events)}");
+                return _events.Count(x => x == e);
             }
         }
     }

@@ -26,20 +26,16 @@ namespace Softphone.Tests
                 string.Concat(fragments.Select(f => File.ReadAllText(Path.Combine(folder, f + ".xml")))) +
                 "</scenario>\n");
 
-            var info = new ProcessStartInfo("sipp")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false
-            };
-            foreach (var arg in new[] { "-sf", scenarioPath, "-i", "127.0.0.1", "-p", "5060", "-m", "1", "-nostdin", "-timeout", "20s", "-timeout_error" })
+            // sipp's screen goes to /dev/null: reading it through a pipe would hold a thread-pool
+            // thread that SipManager's tasks need.
+            var info = new ProcessStartInfo("sh") { RedirectStandardError = true, UseShellExecute = false };
+            foreach (var arg in new[] { "-c", "exec sipp \"$@\" > /dev/null", "sipp", "-sf", scenarioPath, "-i", "127.0.0.1", "-p", "5060",
+                "-m", "1", "-nostdin", "-timeout", "20s", "-timeout_error" })
             {
                 info.ArgumentList.Add(arg);
             }
 
             var process = Process.Start(info)!;
-            process.OutputDataReceived += (_, _) => { };
-            process.BeginOutputReadLine();
             var sipp = new Sipp(process, scenarioPath);
             sipp.WaitUntilListening();
             return sipp;
