@@ -274,9 +274,10 @@ namespace SIPSorcery.SIP
                         break;
                     case "cseq":
                         var parts = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        var method = parts.Length > 1 ? parts[1] : string.Empty;
                         header.CSeq = int.Parse(parts[0]);
-                        header.CSeqMethod = SIPRequest.ParseMethod(parts.Length > 1 ? parts[1] : string.Empty);
-                        header._cseqMethodName = parts.Length > 1 ? parts[1] : string.Empty;
+                        header.CSeqMethod = SIPRequest.ParseMethod(method);
+                        header._cseqMethodName = method;
                         break;
                     case "max-forwards":
                         header.MaxForwards = int.Parse(value);
