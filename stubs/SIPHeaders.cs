@@ -276,7 +276,7 @@ namespace SIPSorcery.SIP
                         var parts = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                         var method = parts.Length > 1 ? parts[1] : string.Empty;
                         header.CSeq = int.Parse(parts[0]);
-                        header.CSeqMethod = SIPRequest.ParseMethod(method);
+                        header._cseqMethod = SIPRequest.ParseMethod(method);
                         header._cseqMethodName = method;
                         break;
                     case "max-forwards":
