@@ -48,6 +48,7 @@ namespace Softphone
             catch (Exception ex)
             {
                 Console.WriteLine($"[AudioConfig] Error al guardar configuración: {ex.Message}");
+                throw;
             }
         }
         

@@ -94,6 +94,7 @@ namespace Softphone
             catch (Exception ex)
             {
                 Console.WriteLine($"[CodecConfig] Error al guardar configuración: {ex.Message}");
+                throw;
             }
         }
         

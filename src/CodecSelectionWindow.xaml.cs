@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows;
 
@@ -35,7 +36,15 @@ namespace Softphone
         {
             // Guardar configuración
             _config.ForceCodecForInputs = ForceCodecCheckBox.IsChecked == true;
-            _config.Save();
+            try
+            {
+                _config.Save();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error al guardar configuración: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             
             // Mostrar mensaje de configuración guardada sin reinicio
             MessageBox.Show("Los códecs se han actualizado correctamente.\n\nLa nueva configuración se aplicará en la próxima llamada.", "Configuración de códecs guardada", MessageBoxButton.OK, MessageBoxImage.Information);

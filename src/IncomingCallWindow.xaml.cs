@@ -11,6 +11,8 @@ namespace Softphone
     public partial class IncomingCallWindow : Window
     {
         private SoundPlayer? _ringtonePlayer;
+        private System.Threading.Tasks.Task? _ringTask;
+        private volatile bool _closed;
         
         public IncomingCallWindow(string callerId) : this(callerId, "")
         {
@@ -51,7 +53,11 @@ namespace Softphone
             timer.Interval = TimeSpan.FromMilliseconds(3550);
             timer.Tick += (s, e) =>
             {
-                PlayRingtone();
+                // El timbre suena fuera del hilo de la interfaz, para que Aceptar y Rechazar respondan
+                if (_ringTask == null || _ringTask.IsCompleted)
+                {
+                    _ringTask = System.Threading.Tasks.Task.Run(PlayRingtone);
+                }
             };
             timer.Start();
             
@@ -63,8 +69,8 @@ namespace Softphone
         }
         
         /// <summary>
-        /// Runs on the UI thread and blocks it with PlaySync three times in a row, about 10.9 s per
-        /// tick counting the 100 ms sleeps.
+        /// Runs off the UI thread and plays the cycle with PlaySync three times in a row, about
+        /// 10.9 s counting the 100 ms sleeps; it stops once the window is closed.
         /// </summary>
         private void PlayRingtone()
         {
@@ -73,7 +79,7 @@ namespace Softphone
                 // Tono tipo teléfono fijo con efecto más audible
                 int repeatCount = 3; // Múltiples repeticiones para más volumen
                 
-                for (int r = 0; r < repeatCount; r++)
+                for (int r = 0; r < repeatCount && !_closed; r++)
                 {
                     SoundPlayer player; // Crear nuevo player cada vez
                     var memoryStream = new System.IO.MemoryStream();
@@ -88,10 +94,11 @@ namespace Softphone
                     
                         // 8000 Hz for 1500 ms gives 12000 samples, 24000 bytes of 16-bit mono.
                         int totalSamples = sampleRate * duration / 1000;
-                        int dataSize = totalSamples * 2;
+                        // The data chunk holds the whole cycle: this tone, the 400 ms pause, the
+                        // 1150 ms second tone and the 500 ms pause, 56800 bytes in all.
+                        int dataSize = sampleRate * (duration + 400 + 1150 + 500) / 1000 * 2;
                         // The RIFF size field excludes the first 8 bytes; 36 covers the rest of
-                        // the header. dataSize counts only the first tone, while silence and the
-                        // second tone are added later.
+                        // the header.
                         int fileSize = 36 + dataSize;
                     
                         // WAV header
@@ -194,14 +201,14 @@ namespace Softphone
                         memoryStream.CopyTo(fileStream);
                     }
                     player = new SoundPlayer(tempPath);
+                    _ringtonePlayer = player;
                     player.PlaySync();
                     System.IO.File.Delete(tempPath);
                     // Pequeña pausa entre repeticiones
                     System.Threading.Thread.Sleep(100);
                 }
                 
-                // _ringtonePlayer is always null, so OnClosed has nothing to stop and sound
-                // already playing continues.
+                // While PlaySync runs, _ringtonePlayer is the player that OnClosed stops.
                 _ringtonePlayer = null; // No guardar player
             }
             catch (Exception ex)
@@ -225,6 +232,7 @@ namespace Softphone
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            _closed = true;
             _ringtonePlayer?.Stop();
         }
     }

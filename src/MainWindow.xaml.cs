@@ -429,7 +429,9 @@ namespace Softphone
             int? micDeviceNumber = selectedMic?.DeviceNumber == -1 ? null : selectedMic?.DeviceNumber;
             int? speakerDeviceNumber = selectedSpeaker?.DeviceNumber == -1 ? null : selectedSpeaker?.DeviceNumber;
 
-            // Crear SipManager
+            // Crear SipManager; el anterior (registro fallido o caído) se cierra para que no siga
+            // conectado ni enviando eventos
+            _sipManager?.Dispose();
             _sipManager = new SipManager(user, password, proxy, domain, enabledCodecs, micDeviceNumber, speakerDeviceNumber);
 
             // A new SipManager is created on each connect, and these handlers are attached to that

@@ -85,6 +85,7 @@ namespace Softphone
         private Task _rtpReceiveTask;
         private readonly object _rtpLock = new object();
         private readonly List<byte> _micSendBuffer = new List<byte>();
+        private int _rtpPayloadType;
         private volatile bool _rtpMediaStarted;
         private int? _microphoneDeviceNumber;
         private int? _speakerDeviceNumber;
@@ -398,7 +399,7 @@ namespace Softphone
                 var error = $"No está registrado en el servidor SIP. Registrado: {_isRegistered}, UserAgent: {(_userAgent != null ? "OK" : "NULL")}";
                 Console.WriteLine($"[MakeCall] ERROR: {error}");
                 OnStatusMessage?.Invoke(error);
-                throw new InvalidOperationException(error);
+                return;
             }
 
             try
@@ -495,9 +496,8 @@ namespace Softphone
                                 $"s=Softphone Call\r\n" +
                                 $"c=IN IP4 {localIP}\r\n" +
                                 $"t=0 0\r\n" +
-                                $"m=audio {_localRtpPort} RTP/AVP 0 8\r\n" +
-                                $"a=rtpmap:0 PCMU/8000\r\n" +
-                                $"a=rtpmap:8 PCMA/8000\r\n" +
+                                $"m=audio {_localRtpPort} RTP/AVP {string.Join(" ", GetEnabledG711Codecs().Select(c => c.payloadType))}\r\n" +
+                                string.Concat(GetEnabledG711Codecs().Select(c => $"a=rtpmap:{c.payloadType} {c.name}/8000\r\n")) +
                                 $"a=sendrecv\r\n";
                 
                 inviteRequest.Body = sdpContent;
@@ -536,8 +536,8 @@ namespace Softphone
                 OnCallLog?.Invoke("INVITE enviado, esperando respuesta...");
 
                 OnStatusMessage?.Invoke("Marcando...");
-                OnOutgoingDialStarted?.Invoke();
                 OnCallStateChanged?.Invoke(true);
+                OnOutgoingDialStarted?.Invoke();
             }
             catch (Exception ex)
             {
@@ -680,7 +680,7 @@ namespace Softphone
             Console.WriteLine($"[EnsureRtpClientBound] RTP escuchando en puerto {_localRtpPort}");
         }
 
-        private static (System.Net.IPAddress address, int port, int payloadType)? ParseAudioMediaFromSdp(string sdp)
+        private (System.Net.IPAddress address, int port, int payloadType)? ParseAudioMediaFromSdp(string sdp)
         {
             if (string.IsNullOrWhiteSpace(sdp))
             {
@@ -711,7 +711,10 @@ namespace Softphone
                         mediaPort = port;
                     }
 
-                    if (parts.Length >= 4 && int.TryParse(parts[3], out var payloadType_))
+                    // El primer formato remoto que es un códec habilitado; si no hay ninguno, el primero
+                    var enabledPayloadTypes = GetEnabledG711Codecs().Select(c => c.payloadType.ToString()).ToList();
+                    var format = parts.Skip(3).FirstOrDefault(enabledPayloadTypes.Contains) ?? parts.ElementAtOrDefault(3);
+                    if (int.TryParse(format, out var payloadType_))
                     {
                         payloadType = payloadType_;
                     }
@@ -751,10 +754,14 @@ namespace Softphone
                 EnsureRtpClientBound();
 
                 _remoteRtpEndPoint = new System.Net.IPEndPoint(parsed.Value.address, parsed.Value.port);
+                _rtpPayloadType = parsed.Value.payloadType == 8 ? 8 : 0;
                 _rtpMediaStarted = true;
                 _rtpSequence = 0;
                 _rtpTimestamp = 0;
-                _micSendBuffer.Clear();
+                lock (_micSendBuffer)
+                {
+                    _micSendBuffer.Clear();
+                }
                 _rtpCts = new CancellationTokenSource();
                 _rtpReceiveTask = Task.Run(() => RtpReceiveLoopAsync(_rtpCts.Token));
 
@@ -764,7 +771,15 @@ namespace Softphone
 
             if (!_isMuted)
             {
-                _waveIn?.StartRecording();
+                // Sin micrófono disponible la llamada sigue igualmente
+                try
+                {
+                    _waveIn?.StartRecording();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[StartRtpMedia] Error al iniciar el micrófono: {ex.Message}");
+                }
             }
         }
 
@@ -790,7 +805,10 @@ namespace Softphone
                 _rtpClient = null;
                 _remoteRtpEndPoint = null;
                 _rtpMediaStarted = false;
-                _micSendBuffer.Clear();
+                lock (_micSendBuffer)
+                {
+                    _micSendBuffer.Clear();
+                }
             }
 
             try
@@ -893,16 +911,18 @@ namespace Softphone
                     var pcmFrame = _micSendBuffer.GetRange(0, frameSize).ToArray();
                     _micSendBuffer.RemoveRange(0, frameSize);
 
-                    var muLawPayload = new byte[pcmFrame.Length / 2];
-                    for (int i = 0; i < muLawPayload.Length; i++)
+                    var g711Payload = new byte[pcmFrame.Length / 2];
+                    for (int i = 0; i < g711Payload.Length; i++)
                     {
                         short sample = BitConverter.ToInt16(pcmFrame, i * 2);
-                        muLawPayload[i] = NAudio.Codecs.MuLawEncoder.LinearToMuLawSample(sample);
+                        g711Payload[i] = _rtpPayloadType == 8
+                            ? NAudio.Codecs.ALawEncoder.LinearToALawSample(sample)
+                            : NAudio.Codecs.MuLawEncoder.LinearToMuLawSample(sample);
                     }
 
                     try
                     {
-                        var packet = BuildRtpPacket(muLawPayload, payloadType: 0);
+                        var packet = BuildRtpPacket(g711Payload, payloadType: _rtpPayloadType);
                         _rtpClient.Send(packet, packet.Length, _remoteRtpEndPoint);
                     }
                     catch (Exception ex)
@@ -1167,7 +1187,14 @@ namespace Softphone
                 {
                     if (_rtpMediaStarted)
                     {
-                        _waveIn.StartRecording();
+                        try
+                        {
+                            _waveIn.StartRecording();
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine($"[ToggleMute] Error al iniciar el micrófono: {ex.Message}");
+                        }
                     }
                 }
             }
@@ -1180,7 +1207,9 @@ namespace Softphone
         /// </summary>
         public void Disconnect()
         {
-            Hangup();
+            // El BYE o CANCEL sale antes de limpiar el estado y cerrar el socket; la espera tiene
+            // límite porque los manejadores de eventos pueden necesitar el hilo que llama
+            Task.Run(HangupAsync).Wait(TimeSpan.FromSeconds(1));
             _registrationTimer?.Dispose();
             _registrationTimer = null;
 
@@ -1234,13 +1263,14 @@ namespace Softphone
             // Intentar resolver hostname a IP
             try
             {
-                var hostEntry = System.Net.Dns.GetHostEntry(_proxy ?? _domain);
-                proxyIP = hostEntry.AddressList[0];
+                var hostEntry = System.Net.Dns.GetHostEntry(!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain);
+                // El socket SIP es IPv4
+                proxyIP = hostEntry.AddressList.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
             catch
             {
                 // Si falla, intentar parsear como IP directamente
-                var proxyHost = _proxy ?? _domain ?? string.Empty;
+                var proxyHost = (!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain) ?? string.Empty;
                 if (!System.Net.IPAddress.TryParse(proxyHost, out proxyIP))
                 {
                     throw new InvalidOperationException($"No se pudo resolver el hostname: {proxyHost}");
@@ -1311,7 +1341,18 @@ namespace Softphone
             {
                 while (true)
                 {
-                    var result = await _udpListener.ReceiveAsync();
+                    System.Net.Sockets.UdpReceiveResult result;
+                    try
+                    {
+                        result = await _udpListener.ReceiveAsync();
+                    }
+                    catch (System.Net.Sockets.SocketException ex)
+                    {
+                        // Un error de socket (p. ej. el ICMP de un envío a un puerto cerrado) no detiene el listener
+                        Console.WriteLine($"[ListenForIncomingSipMessages] Error de socket: {ex.Message}");
+                        continue;
+                    }
+
                     var messageText = System.Text.Encoding.UTF8.GetString(result.Buffer);
 
                     try
@@ -1431,7 +1472,7 @@ namespace Softphone
         {
             var callId = request.Header.CallId;
             var normalizedCallId = NormalizeCallId(callId);
-            var busyCurrentCall = !string.IsNullOrEmpty(_activeInviteCallId) && !_inviteFinalResponseReceived;
+            var busyCurrentCall = (!string.IsNullOrEmpty(_activeInviteCallId) && !_inviteFinalResponseReceived) || _isOutboundCallActive;
 
             // Retransmisión de INVITE para llamada ya terminada: reenviar respuesta final
             SIPRequest terminatedInvite = null;
@@ -1664,6 +1705,28 @@ namespace Softphone
             Console.WriteLine($"[HandleIncomingCancel] CANCEL procesado");
         }
 
+        /// <summary>
+        /// Códecs G.711 habilitados, en el orden de la configuración (PCMU = 0, PCMA = 8): los
+        /// únicos que lleva el audio RTP. Sin ninguno habilitado se usan los dos.
+        /// </summary>
+        private List<(int payloadType, string name)> GetEnabledG711Codecs()
+        {
+            var codecs = new List<(int payloadType, string name)>();
+            foreach (var codec in _enabledCodecs)
+            {
+                if (codec.Equals("PCMU", StringComparison.OrdinalIgnoreCase))
+                {
+                    codecs.Add((0, "PCMU"));
+                }
+                else if (codec.Equals("PCMA", StringComparison.OrdinalIgnoreCase))
+                {
+                    codecs.Add((8, "PCMA"));
+                }
+            }
+
+            return codecs.Count > 0 ? codecs : new List<(int payloadType, string name)> { (0, "PCMU"), (8, "PCMA") };
+        }
+
         private string BuildSdpAnswer(string localIp, int rtpPort)
         {
             return $"v=0\r\n" +
@@ -1671,9 +1734,8 @@ namespace Softphone
                    $"s=Softphone Call\r\n" +
                    $"c=IN IP4 {localIp}\r\n" +
                    $"t=0 0\r\n" +
-                   $"m=audio {rtpPort} RTP/AVP 0 8\r\n" +
-                   $"a=rtpmap:0 PCMU/8000\r\n" +
-                   $"a=rtpmap:8 PCMA/8000\r\n" +
+                   $"m=audio {rtpPort} RTP/AVP {string.Join(" ", GetEnabledG711Codecs().Select(c => c.payloadType))}\r\n" +
+                   string.Concat(GetEnabledG711Codecs().Select(c => $"a=rtpmap:{c.payloadType} {c.name}/8000\r\n")) +
                    $"a=sendrecv\r\n";
         }
 
@@ -1746,6 +1808,14 @@ namespace Softphone
 
             lock (_incomingCallLock)
             {
+                if (_terminatedInboundCallIds.Count >= 10)
+                {
+                    _terminatedInboundCallIds.Clear();
+                    _terminatedInboundInviteRequests.Clear();
+                    _terminatedInboundToTags.Clear();
+                    _terminatedInboundReasons.Clear();
+                }
+
                 _terminatedInboundCallIds.Add(normalized);
                 _terminatedInboundInviteRequests[normalized] = invite;
                 _terminatedInboundReasons[normalized] = kind;
@@ -1753,14 +1823,6 @@ namespace Softphone
                 if (!string.IsNullOrEmpty(toTag))
                 {
                     _terminatedInboundToTags[normalized] = toTag;
-                }
-
-                if (_terminatedInboundCallIds.Count > 10)
-                {
-                    _terminatedInboundCallIds.Clear();
-                    _terminatedInboundInviteRequests.Clear();
-                    _terminatedInboundToTags.Clear();
-                    _terminatedInboundReasons.Clear();
                 }
             }
 
@@ -2034,7 +2096,7 @@ namespace Softphone
                 toHeader,
                 _lastInviteRequest.Header.From);
             byeRequest.Header.CallId = _lastInviteRequest.Header.CallId;
-            byeRequest.Header.CSeq = _lastInviteRequest.Header.CSeq + 1;
+            byeRequest.Header.CSeq = _lastInviteRequest.Header.CSeq + _outboundPrackCSeq + 1;
             byeRequest.Header.CSeqMethod = SIPMethodsEnum.BYE;
             byeRequest.Header.MaxForwards = 70;
             byeRequest.Header.UserAgent = "Softphone/1.0";
@@ -2338,6 +2400,11 @@ namespace Softphone
 
             if (_inviteFinalResponseReceived)
             {
+                // Un 200 repetido (se perdió el ACK) se confirma de nuevo
+                if (statusCode >= 200 && statusCode < 300)
+                {
+                    await SendInviteAck(response);
+                }
                 return;
             }
 

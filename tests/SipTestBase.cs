@@ -8,19 +8,19 @@ namespace Softphone.Tests
     {
         private readonly List<SipManager> _managers = new();
 
-        internal SipManager Connect(out SipEvents events, string password = "secret")
+        internal SipManager Connect(out SipEvents events, string password = "secret", List<string>? enabledCodecs = null)
         {
-            var sip = new SipManager("alice", password, "127.0.0.1", "127.0.0.1");
+            var sip = new SipManager("alice", password, "127.0.0.1", "127.0.0.1", enabledCodecs);
             _managers.Add(sip);
             events = new SipEvents(sip);
             sip.Connect();
             return sip;
         }
 
-        internal SipManager Register(out SipEvents events)
+        internal SipManager Register(out SipEvents events, List<string>? enabledCodecs = null)
         {
             using var sipp = Sipp.Start("register");
-            var sip = Connect(out events);
+            var sip = Connect(out events, enabledCodecs: enabledCodecs);
             events.WaitFor("registered:True");
             sipp.AssertPassed();
             return sip;
