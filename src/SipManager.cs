@@ -491,14 +491,7 @@ namespace Softphone
 
                 // Añadir SDP body para anuncio de capacidades de audio (importante para códecs)
                 var localIP = GetLocalIPAddress();
-                var sdpContent = $"v=0\r\n" +
-                                $"o=- 0 0 IN IP4 {localIP}\r\n" +
-                                $"s=Softphone Call\r\n" +
-                                $"c=IN IP4 {localIP}\r\n" +
-                                $"t=0 0\r\n" +
-                                $"m=audio {_localRtpPort} RTP/AVP {string.Join(" ", GetEnabledG711Codecs().Select(c => c.payloadType))}\r\n" +
-                                string.Concat(GetEnabledG711Codecs().Select(c => $"a=rtpmap:{c.payloadType} {c.name}/8000\r\n")) +
-                                $"a=sendrecv\r\n";
+                var sdpContent = BuildSdpAnswer(localIP, _localRtpPort);
                 
                 inviteRequest.Body = sdpContent;
                 inviteRequest.Header.ContentType = "application/sdp";
@@ -1727,15 +1720,19 @@ namespace Softphone
             return codecs.Count > 0 ? codecs : new List<(int payloadType, string name)> { (0, "PCMU"), (8, "PCMA") };
         }
 
+        /// <summary>
+        /// SDP de audio de la oferta (INVITE) y de la respuesta (200 OK): los códecs G.711 habilitados.
+        /// </summary>
         private string BuildSdpAnswer(string localIp, int rtpPort)
         {
+            var codecs = GetEnabledG711Codecs();
             return $"v=0\r\n" +
                    $"o=- 0 0 IN IP4 {localIp}\r\n" +
                    $"s=Softphone Call\r\n" +
                    $"c=IN IP4 {localIp}\r\n" +
                    $"t=0 0\r\n" +
-                   $"m=audio {rtpPort} RTP/AVP {string.Join(" ", GetEnabledG711Codecs().Select(c => c.payloadType))}\r\n" +
-                   string.Concat(GetEnabledG711Codecs().Select(c => $"a=rtpmap:{c.payloadType} {c.name}/8000\r\n")) +
+                   $"m=audio {rtpPort} RTP/AVP {string.Join(" ", codecs.Select(c => c.payloadType))}\r\n" +
+                   string.Concat(codecs.Select(c => $"a=rtpmap:{c.payloadType} {c.name}/8000\r\n")) +
                    $"a=sendrecv\r\n";
         }
 
