@@ -1,11 +1,3 @@
-using System.Media;
-using System.Net.Sockets;
-using System.Windows;
-using NAudio.Wave;
-using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
-using System.Security.Cryptography;
-
 namespace Softphone
 {
     /// <summary>

@@ -4,10 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NAudio.Wave;
-using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
-using System.Security.Cryptography;
 
 namespace Softphone
 {

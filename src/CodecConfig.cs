@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using NAudio.Wave;
-using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
-using System.Security.Cryptography;
 
 namespace Softphone
 {

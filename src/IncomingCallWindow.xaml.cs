@@ -1,7 +1,6 @@
 using System;
 using System.Media;
 using System.Windows;
-using System.Windows.Media.Animation;
 
 namespace Softphone
 {

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using System;
 using System.Windows;
@@ -7,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Forms;
 using System.Windows.Threading;
-using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 
