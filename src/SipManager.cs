@@ -1570,7 +1570,7 @@ namespace Softphone
             
             // Enviar 180 Ringing
             var ringing = SIPResponse.GetResponse(request, SIPResponseStatusCodesEnum.Ringing, null);
-            var toTag = (ringing.Header.To as SIPToHeader)?.ToTag;
+            var toTag = ringing.Header.To?.ToTag;
             lock (_incomingCallLock)
             {
                 _incomingToTag = toTag;
@@ -1580,8 +1580,8 @@ namespace Softphone
             // Mostrar notificación en la UI
             var callerInfo = new IncomingCallInfo
             {
-                CallerId = (request.Header.From as SIPFromHeader)?.FromURI?.User ?? "Desconocido",
-                DisplayName = (request.Header.From as SIPFromHeader)?.FromName ?? string.Empty
+                CallerId = request.Header.From?.FromURI?.User ?? "Desconocido",
+                DisplayName = request.Header.From?.FromName ?? string.Empty
             };
             
             Console.WriteLine($"[HandleIncomingInvite] Llamada de {callerInfo.DisplayText}");
@@ -2493,7 +2493,7 @@ namespace Softphone
 
         private void CaptureOutboundToTag(SIPResponse response)
         {
-            var toTag = (response.Header.To as SIPToHeader)?.ToTag;
+            var toTag = response.Header.To?.ToTag;
             if (!string.IsNullOrEmpty(toTag))
             {
                 _outboundRemoteToTag = toTag;
@@ -2513,7 +2513,7 @@ namespace Softphone
             try
             {
                 var toHeader = inviteRequest.Header.To;
-                var toTag = (response.Header.To as SIPToHeader)?.ToTag;
+                var toTag = response.Header.To?.ToTag;
                 if (!string.IsNullOrEmpty(toTag) && toHeader != null)
                 {
                     toHeader.ToTag = toTag;
