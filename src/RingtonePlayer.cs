@@ -19,14 +19,12 @@ namespace Softphone
 
         public void PlayIncoming()
         {
-            string path = ResolvePath("cymetor_in_ring.mp3");
-            Play(path);
+            Play(ResolvePath("cymetor_in_ring.mp3"));
         }
 
         public void PlayOutgoing()
         {
-            string path = ResolvePath("cymetor_out_ring.mp3");
-            Play(path);
+            Play(ResolvePath("cymetor_out_ring.mp3"));
         }
 
         private void Play(string path)

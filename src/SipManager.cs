@@ -2575,8 +2575,7 @@ namespace Softphone
 
             var authValue = BuildDigestAuthorization(_lastRegisterRequest, SIPMethodsEnum.REGISTER, useProxyAuth);
             var headerName = useProxyAuth ? "Proxy-Authorization" : "Authorization";
-            var updatedRequest = InsertAuthHeader(_lastRegisterRequest, headerName, authValue);
-            _lastRegisterRequest = updatedRequest;
+            _lastRegisterRequest = InsertAuthHeader(_lastRegisterRequest, headerName, authValue);
             
             Console.WriteLine($"[ResendRegisterWithAuth] Reenviando REGISTER con {headerName}");
             OnStatusMessage?.Invoke("Autenticando registro...");
