@@ -490,7 +490,7 @@ namespace Softphone
 
                 // Añadir SDP body para anuncio de capacidades de audio (importante para códecs)
                 var localIP = GetLocalIPAddress();
-                var sdpContent = BuildSdpAnswer(localIP, _localRtpPort);
+                var sdpContent = BuildAudioSdp(localIP, _localRtpPort);
                 
                 inviteRequest.Body = sdpContent;
                 inviteRequest.Header.ContentType = "application/sdp";
@@ -706,9 +706,9 @@ namespace Softphone
                     // El primer formato remoto que es un códec habilitado; si no hay ninguno, el primero
                     var enabledPayloadTypes = GetEnabledG711Codecs().Select(c => c.payloadType.ToString()).ToList();
                     var format = parts.Skip(3).FirstOrDefault(enabledPayloadTypes.Contains) ?? parts.ElementAtOrDefault(3);
-                    if (int.TryParse(format, out var payloadType_))
+                    if (int.TryParse(format, out var parsedPayloadType))
                     {
-                        payloadType = payloadType_;
+                        payloadType = parsedPayloadType;
                     }
                 }
             }
@@ -1064,7 +1064,7 @@ namespace Softphone
                     EnsureRtpClientBound();
 
                     var localIP = GetLocalIPAddress();
-                    var sdpContent = BuildSdpAnswer(localIP, _localRtpPort);
+                    var sdpContent = BuildAudioSdp(localIP, _localRtpPort);
 
                     var okResponse = SIPResponse.GetResponse(incomingInvite, SIPResponseStatusCodesEnum.Ok, null);
                     if (!string.IsNullOrEmpty(toTag) && okResponse.Header.To != null)
@@ -1722,7 +1722,7 @@ namespace Softphone
         /// <summary>
         /// SDP de audio de la oferta (INVITE) y de la respuesta (200 OK): los códecs G.711 habilitados.
         /// </summary>
-        private string BuildSdpAnswer(string localIp, int rtpPort)
+        private string BuildAudioSdp(string localIp, int rtpPort)
         {
             var codecs = GetEnabledG711Codecs();
             return $"v=0\r\n" +
@@ -2948,13 +2948,13 @@ namespace Softphone
         private async Task TrySendPrackAsync(SIPResponse response, System.Net.IPEndPoint? remoteEndPoint)
         {
             var responseRaw = response.ToString();
-            var rSeq = ExtractHeaderValue(responseRaw, "RSeq");
-            if (string.IsNullOrWhiteSpace(rSeq) || _lastInviteRequest == null)
+            var rSeqHeader = ExtractHeaderValue(responseRaw, "RSeq");
+            if (string.IsNullOrWhiteSpace(rSeqHeader) || _lastInviteRequest == null)
             {
                 return;
             }
 
-            if (!int.TryParse(rSeq.Trim(), out var rseq))
+            if (!int.TryParse(rSeqHeader.Trim(), out var rseq))
             {
                 return;
             }
