@@ -1464,7 +1464,7 @@ namespace Softphone
         {
             var callId = request.Header.CallId;
             var normalizedCallId = NormalizeCallId(callId);
-            var busyCurrentCall = (!string.IsNullOrEmpty(_activeInviteCallId) && !_inviteFinalResponseReceived) || _isOutboundCallActive;
+            var busyCurrentCall = HasActiveOutboundCallSession;
 
             // Retransmisión de INVITE para llamada ya terminada: reenviar respuesta final
             SIPRequest terminatedInvite = null;
