@@ -1251,18 +1251,18 @@ namespace Softphone
         private System.Net.IPEndPoint GetProxyEndPoint()
         {
             System.Net.IPAddress proxyIP;
+            var proxyHost = !string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain;
             
             // Intentar resolver hostname a IP
             try
             {
-                var hostEntry = System.Net.Dns.GetHostEntry(!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain);
+                var hostEntry = System.Net.Dns.GetHostEntry(proxyHost);
                 // El socket SIP es IPv4
                 proxyIP = hostEntry.AddressList.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             }
             catch
             {
                 // Si falla, intentar parsear como IP directamente
-                var proxyHost = (!string.IsNullOrWhiteSpace(_proxy) ? _proxy : _domain) ?? string.Empty;
                 if (!System.Net.IPAddress.TryParse(proxyHost, out proxyIP))
                 {
                     throw new InvalidOperationException($"No se pudo resolver el hostname: {proxyHost}");
